@@ -68,10 +68,11 @@ public static class Host
     /// <summary>Jotunn's event once the game's prefabs are loaded.</summary>
     public static void VanillaPrefabsAvailable() => PrefabManager.InvokeVanillaPrefabsAvailable();
 
-    public static void Start()
+    public static Plugin Start()
     {
         CreateWorld();
-        LoadPlugin();
+        Plugin plugin = LoadPlugin();
         VanillaPrefabsAvailable();
+        return plugin;
     }
 }

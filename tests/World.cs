@@ -11,16 +11,12 @@ using Xunit;
 /// </summary>
 public static class World
 {
-    static bool s_started;
+    public static SonsuzSandik.Plugin Plugin;
     static readonly List<GameObject> s_placed = new List<GameObject>();
 
     public static void Reset()
     {
-        if (!s_started)
-        {
-            Host.Start();
-            s_started = true;
-        }
+        if (Plugin == null) Plugin = Host.Start();
         foreach (GameObject go in s_placed) Object.Destroy(go);
         s_placed.Clear();
         Input.ReleaseAll();
