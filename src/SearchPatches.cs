@@ -133,17 +133,22 @@ static class SearchPatches
     static void Chat_HasFocus(ref bool __result) { if (!__result && SearchUI.IsFocused) __result = true; }
 
     // Arama kutusu odaktayken oyunun düğmeleri ve tuşları bastırılır.
-    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonDown)), HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonUp)), HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButton))]
+    // Harmony merges stacked [HarmonyPatch] attributes into one target, so each target has its own method.
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButton))]
     [HarmonyPostfix]
     static void ZInput_Button(ref bool __result) { if (__result && SearchUI.IsFocused) __result = false; }
-    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKeyDown)), HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKeyUp)), HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKey))]
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonDown)), HarmonyPostfix] static void ZInput_ButtonDown(ref bool __result) => ZInput_Button(ref __result);
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetButtonUp)), HarmonyPostfix] static void ZInput_ButtonUp(ref bool __result) => ZInput_Button(ref __result);
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKey))]
     [HarmonyPostfix]
     static void ZInput_Key(ref bool __result) { if (__result && SearchUI.IsFocused) __result = false; }
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKeyDown)), HarmonyPostfix] static void ZInput_KeyDown(ref bool __result) => ZInput_Key(ref __result);
+    [HarmonyPatch(typeof(ZInput), nameof(ZInput.GetKeyUp)), HarmonyPostfix] static void ZInput_KeyUp(ref bool __result) => ZInput_Key(ref __result);
 
     // Mod kısayolları BepInEx'ten okunuyor; onlar da bastırılır.
-    [HarmonyPatch(typeof(KeyboardShortcut), nameof(KeyboardShortcut.IsDown))]
-    [HarmonyPatch(typeof(KeyboardShortcut), nameof(KeyboardShortcut.IsPressed))]
     [HarmonyPatch(typeof(KeyboardShortcut), nameof(KeyboardShortcut.IsUp))]
     [HarmonyPostfix]
     static void Shortcut(ref bool __result) { if (__result && SearchUI.IsFocused) __result = false; }
+    [HarmonyPatch(typeof(KeyboardShortcut), nameof(KeyboardShortcut.IsDown)), HarmonyPostfix] static void ShortcutDown(ref bool __result) => Shortcut(ref __result);
+    [HarmonyPatch(typeof(KeyboardShortcut), nameof(KeyboardShortcut.IsPressed)), HarmonyPostfix] static void ShortcutPressed(ref bool __result) => Shortcut(ref __result);
 }
