@@ -1,7 +1,6 @@
 // Stand-in for BepInEx, the plugin loader: the plugin base class with its settings file and log,
 // the plugin attributes, and keyboard shortcuts read from the keys held.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -36,15 +35,8 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-    public class ConfigDefinition
-    {
-        public string Section, Key;
-    }
-
     public abstract class ConfigEntryBase
     {
-        public ConfigDefinition Definition;
-        public string Description;
         public object DefaultValue;
         public abstract object BoxedValue { get; }
     }
@@ -58,21 +50,8 @@ namespace BepInEx.Configuration
     /// <summary>The plugin's settings; no file is read here, so every entry holds its default.</summary>
     public class ConfigFile
     {
-        readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
-        public IReadOnlyList<ConfigEntryBase> Entries => m_entries;
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            ConfigEntryBase old = m_entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
-            if (old != null) return (ConfigEntry<T>)old;
-            var entry = new ConfigEntry<T>
-            {
-                Definition = new ConfigDefinition { Section = section, Key = key },
-                Description = description, DefaultValue = defaultValue, Value = defaultValue,
-            };
-            m_entries.Add(entry);
-            return entry;
-        }
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            new ConfigEntry<T> { DefaultValue = defaultValue, Value = defaultValue };
     }
 
     public struct KeyboardShortcut
