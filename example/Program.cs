@@ -22,7 +22,7 @@ foreach (GameObject prefab in hammer) Console.WriteLine("  " + Describe(prefab))
 
 Console.WriteLine("Plain prefabs:");
 foreach (GameObject prefab in PrefabManager.Instance.Prefabs.Where(p => !hammer.Contains(p)))
-    Console.WriteLine($"  {prefab.name}: \"{loc.Localize(prefab.GetComponent<Piece>().m_name)}\"");
+    Console.WriteLine("  " + Describe(prefab));
 
 GameObject chest = PrefabManager.Instance.GetPrefab("piece_sonsuzsandik");
 Container c = chest.GetComponent<Container>();
