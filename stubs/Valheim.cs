@@ -154,14 +154,15 @@ public class Inventory
         return new Vector2i(-1, -1);
     }
 
-    public bool HaveEmptySlot() => m_inventory.Count(i => i.m_gridPos.x < m_width && i.m_gridPos.y < m_height) < m_width * m_height;
+    int FreeSlots => m_width * m_height - m_inventory.Count(i => i.m_gridPos.x < m_width && i.m_gridPos.y < m_height);
+
+    public bool HaveEmptySlot() => FreeSlots > 0;
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         if (stack <= 0) stack = item.m_stack;
         int room = m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
-        int free = m_width * m_height - m_inventory.Count(i => i.m_gridPos.x < m_width && i.m_gridPos.y < m_height);
-        return room + free * item.m_shared.m_maxStackSize >= stack;
+        return room + FreeSlots * item.m_shared.m_maxStackSize >= stack;
     }
 
     public void SetHeight(int height)
