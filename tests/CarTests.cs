@@ -47,6 +47,7 @@ public class CarTests
     public void Drive_HoldW_SpeedAndHudRise_SpaceReleasesOnSeatSide()
     {
         GameObject car = Car(3000f);
+        Car(3600f); // a second car, placed later: the one in use still answers its own RPCs
         Player p = World.NewPlayer(new Vector3(2998f, World.Ground, 0f));
         string hover = Ctl(car).GetHoverText();
         Assert.Contains(Ctl(car).GetHoverName(), hover);
@@ -54,7 +55,7 @@ public class CarTests
         Assert.Contains("Yolcu olarak bin", hover);
 
         string said = Console(() => Assert.True(Ctl(car).Interact(p, false, false)));
-        Assert.Contains("[sound] car_start", said);
+        Assert.Contains("[sound] car_start at (3000.00,", said);
         Assert.Equal(p.GetPlayerID(), Zdo(car).GetLong(s_driverKey));
         Assert.Equal("Seat0", p.GetAttachPoint().name);
 
@@ -74,6 +75,8 @@ public class CarTests
 
         EngineLoop.Run(1f);
         Assert.True(Fwd(car) > v1 && Kmh() > kmh && engine.pitch != pitch);
+        Assert.Contains("[sound] car_horn at (3000.00,", Console(() => { Input.Press(KeyCode.H); EngineLoop.Step(); }));
+        Input.Release(KeyCode.H);
 
         Input.Release(KeyCode.W);
         Tap(KeyCode.Space);
@@ -208,11 +211,10 @@ public class CarTests
     }
 
     [Fact]
-    public void H_HornForEverybody_L_LightsThroughZdo()
+    public void L_LightsThroughZdo()
     {
         var (car, _) = Driven(3700f);
         EngineLoop.Step();
-        Assert.Contains("[sound] car_horn", Console(() => Tap(KeyCode.H)));
 
         GameObject lights = car.transform.Find("Headlights").gameObject;
         Assert.False(lights.activeSelf);

@@ -61,12 +61,18 @@ public class PlaneTests
     public void Job_BoardPilotTakeOff_HudShowsAltitude()
     {
         Place(5000f);
+        World.Place("piece_renvora_747", new Vector3(5600f, World.Ground, 0f)); // a second one, placed later
         Assert.Contains("Uçağa bin", m_ctrl.GetHoverText());
         m_ctrl.Interact(m_player, false, false);
         Near(At(PlaneLayout.EnterPoint), m_player.transform.position);
         Assert.Contains("Pilot koltuğuna gidip E'ye bas", MessageHud.s_shown);
 
-        Assert.True(Seat(0).Interact(m_player, false, false));
+        TextWriter stdout = Console.Out;
+        var heard = new StringWriter();
+        Console.SetOut(heard);
+        try { Assert.True(Seat(0).Interact(m_player, false, false)); }
+        finally { Console.SetOut(stdout); }
+        Assert.Contains("[sound] jet_spool at (5000.00,", heard.ToString());
         Assert.Same(m_ctrl, m_player.GetDoodadController());
         Input.Press(KeyCode.W);
         EngineLoop.Run(3f);
@@ -160,14 +166,9 @@ public class PlaneTests
         Tap(KeyCode.Space);
         Assert.False(m_player.IsAttached());
 
-        TextWriter stdout = Console.Out;
-        var heard = new StringWriter();
-        Console.SetOut(heard);
-        try { Seat(0).Interact(m_player, false, false); }
-        finally { Console.SetOut(stdout); }
+        Seat(0).Interact(m_player, false, false);
         Assert.Same(m_ctrl, m_player.GetDoodadController());
         Assert.Equal(m_player.GetPlayerID(), m_plane.GetComponent<ZNetView>().GetZDO().GetLong(s_pilotKey));
-        Assert.Contains("[sound] jet_spool", heard.ToString());
         Assert.Contains("Dolu", Seat(0).GetHoverText());
     }
 
