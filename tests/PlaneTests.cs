@@ -219,7 +219,7 @@ public class PlaneTests
     }
 
     [Fact]
-    public void Door_OnGroundSetsDownOutside_InAirParachuteUntilLanding()
+    public void Door_OnGroundSetsDownOutside_InAirPilotRefused_PassengerParachutesUntilLanding()
     {
         Board(8500f);
         PlaneDoor door = m_plane.transform.Find("Door").GetComponent<PlaneDoor>();
@@ -231,13 +231,23 @@ public class PlaneTests
         Assert.False(Parachuting);
 
         m_ctrl.Interact(m_player, false, false);
-        Lift(8f);
+        Seat(0).Interact(m_player, false, false);
+        Lift(15f);
+        EngineLoop.Run(0.2f);
+        Assert.False(door.Interact(m_player, false, false));
+        Assert.Same(Seat(0).transform, m_player.GetAttachPoint());
+
+        Tap(KeyCode.Space); // the pilot stands (the plane barely moves); the next frame seats them in the cabin
+        EngineLoop.Run(0.2f);
+        Transform seat = m_player.GetAttachPoint();
+        Assert.True(seat.parent == Seat(0).transform.parent && seat != Seat(0).transform);
         Assert.True(door.Interact(m_player, false, false));
+        Assert.False(m_player.IsAttached());
         Near(At(new Vector3(-6.5f, 5.3f, 26f)), m_player.transform.position);
         Assert.Contains("Paraşüt açıldı!", MessageHud.s_shown);
         Assert.True(Parachuting);
 
-        for (int i = 0; i < 200 && !m_player.IsOnGround(); i++)
+        for (int i = 0; i < 500 && !m_player.IsOnGround(); i++)
         {
             EngineLoop.Step();
             Assert.Equal(m_player.transform.position.y, m_player.m_maxAirAltitude);

@@ -317,8 +317,10 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
 
     public bool ExitThroughDoor(Player p)
     {
-        if (p == null || p != Player.m_localPlayer || p.IsAttached())
+        // A passenger seated on this plane may use the door; the pilot and anyone else attached may not.
+        if (p == null || p != Player.m_localPlayer || (p.IsAttached() && System.Array.IndexOf(m_seats, p.GetAttachPoint()) < 1))
             return false;
+        p.AttachStop();
 
         Vector3 dest = transform.TransformPoint(PlaneLayout.ExitOutside * S);
         // Below 12·S above ground the player is set down on the ground outside the door. Higher up
