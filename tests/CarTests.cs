@@ -75,8 +75,7 @@ public class CarTests
 
         EngineLoop.Run(1f);
         Assert.True(Fwd(car) > v1 && Kmh() > kmh && engine.pitch != pitch);
-        Assert.Contains("[sound] car_horn at (3000.00,", Console(() => { Input.Press(KeyCode.H); EngineLoop.Step(); }));
-        Input.Release(KeyCode.H);
+        Assert.Contains("[sound] car_horn at (3000.00,", Console(() => Tap(KeyCode.H)));
 
         Input.Release(KeyCode.W);
         Tap(KeyCode.Space);
