@@ -58,6 +58,10 @@ public class CarTests
         Assert.Contains("[sound] car_start at (3000.00,", said);
         Assert.Equal(p.GetPlayerID(), Zdo(car).GetLong(s_driverKey));
         Assert.Equal("Seat0", p.GetAttachPoint().name);
+        // The tires face outward: each normal points away from the tread's centre circle (0.4 m).
+        Mesh tire = car.GetComponentsInChildren<MeshFilter>().First(f => f.sharedMesh.name == "car_tire").sharedMesh;
+        Assert.All(Enumerable.Range(0, tire.vertices.Length), i => Assert.True(Vector3.Dot(tire.normals[i],
+            tire.vertices[i] - new Vector3(0f, tire.vertices[i].y, tire.vertices[i].z).normalized * 0.4f) > 0f, $"vertex {i}"));
 
         Input.Press(KeyCode.W);
         EngineLoop.Run(1f);

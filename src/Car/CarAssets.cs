@@ -109,8 +109,8 @@ namespace SonsuzSandik.Car
                     // p is on the current ring, q the same profile point on the next ring; two
                     // triangles span each quad.
                     int p = r * per + i, q = (r + 1) * per + i;
-                    t.Add(p); t.Add(p + 1); t.Add(q);
-                    t.Add(q); t.Add(p + 1); t.Add(q + 1);
+                    t.Add(p); t.Add(q); t.Add(p + 1);
+                    t.Add(q); t.Add(q + 1); t.Add(p + 1);
                 }
             Mesh m = new Mesh();
             m.name = "car_tire";
