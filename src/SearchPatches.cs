@@ -1,11 +1,7 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
-using Jotunn.Utils;
 
 namespace SonsuzSandik;
 

@@ -1,12 +1,4 @@
 using System;
-using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace SonsuzSandik.Plane;
@@ -32,7 +24,7 @@ internal static class PlaneAudio
         var s = new float[n];
         // A fixed seed gives the same clip every run.
         var rnd = new System.Random(747);
-        float lp1 = 0f, lp2 = 0f, bpa = 0f, bpb = 0f;
+        float lp1 = 0f, lp2 = 0f, bpa = 0f;
         for (int i = 0; i < n; i++)
         {
             float t = i / (float)Rate;

@@ -1,10 +1,6 @@
-#pragma warning disable 0219, 0649
 using System.Collections.Generic;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Managers;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace SonsuzSandik.Vehicles;
