@@ -77,14 +77,14 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         m_engine = GetComponent<AudioSource>();
         m_engine.clip = PlaneAudio.Jet;
         m_engine.volume = 0f;
-        m_oneShot = base.gameObject.AddComponent<AudioSource>();
+        m_oneShot = gameObject.AddComponent<AudioSource>();
         m_oneShot.spatialBlend = 1f;
         m_oneShot.rolloffMode = AudioRolloffMode.Linear;
         m_oneShot.minDistance = 15f;
         m_oneShot.maxDistance = 250f;
         m_oneShot.dopplerLevel = 0f;
         AudioMixerGroup mixer = CarController.FindSfxMixer();
-        if ((bool)mixer)
+        if (mixer)
         {
             m_engine.outputAudioMixerGroup = mixer;
             m_oneShot.outputAudioMixerGroup = mixer;
@@ -95,7 +95,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         m_nview.Register<long>("renvora_747_release", RPC_Release);
         m_nview.Register("renvora_747_start", delegate(long _)
         {
-            if ((bool)m_oneShot)
+            if (m_oneShot)
                 m_oneShot.PlayOneShot(PlaneAudio.Spool, Plugin.CarVolume.Value);
         });
         m_lastPos = transform.position;
@@ -103,7 +103,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
 
     private void CreateWheels()
     {
-        Vector3[] positions = new Vector3[3]
+        Vector3[] positions = new Vector3[]
         {
             PlaneLayout.NoseGear,
             PlaneLayout.MainGearL,
@@ -114,7 +114,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         {
             GameObject obj = new GameObject("Gear" + i)
             {
-                layer = base.gameObject.layer,
+                layer = gameObject.layer,
             };
             obj.transform.SetParent(transform, false);
             obj.transform.localPosition = (positions[i] + Vector3.up * 0.25f) * S;
@@ -310,9 +310,9 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
     {
         // This shifts the occupant sideways toward the centre line: seats with x > 0 move -0.8,
         // the others +0.8. The offset is then turned into the seat's own frame.
-        Vector3 offset = new Vector3((seat.localPosition.x > 0f) ? (-0.8f) : 0.8f, 0.1f, 0f) * S;
+        Vector3 offset = new Vector3(seat.localPosition.x > 0f ? -0.8f : 0.8f, 0.1f, 0f) * S;
         offset = Quaternion.Inverse(seat.localRotation) * offset;
-        p.AttachStart(seat, base.gameObject, dolly: true, hideWeapons: false, isBed: true, "attach_chair", offset, m_cam);
+        p.AttachStart(seat, gameObject, dolly: true, hideWeapons: false, isBed: true, "attach_chair", offset, m_cam);
     }
 
     public bool ExitThroughDoor(Player p)
@@ -354,7 +354,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         }
         if (s_piloting == this)
             s_piloting = null;
-        if ((bool)m_nview && m_nview.IsValid())
+        if (m_nview && m_nview.IsValid())
         {
             // The owner clears the pilot directly. Anyone else asks the owner by RPC and sends
             // their own id.
@@ -478,7 +478,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
             m_body.AddForce(-lat * 2f * kSpeed, ForceMode.Acceleration);
         }
 
-        Vector3 aim = Vector3.forward;
+        Vector3 aim;
         Player localPlayer = Player.m_localPlayer;
         if (localPilot && localPlayer != null && localPlayer.m_lookDir.sqrMagnitude > 0.01f)
             aim = localPlayer.m_lookDir.normalized;
@@ -683,7 +683,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
                     lp.y = PlaneLayout.FloorY * S;
                     m_tempAttach.localPosition = lp;
                     m_tempAttach.localRotation = Quaternion.identity;
-                    p.AttachStart(m_tempAttach, base.gameObject, dolly: true, hideWeapons: false, isBed: true, "attach_chair", Vector3.zero, m_cam);
+                    p.AttachStart(m_tempAttach, gameObject, dolly: true, hideWeapons: false, isBed: true, "attach_chair", Vector3.zero, m_cam);
                 }
                 FirstPerson.Active = false;
                 m_localWasInside = false;
@@ -732,11 +732,11 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         int pct = Mathf.RoundToInt(m_throttle * 100f);
         GUIStyle style = new GUIStyle(GUI.skin.label)
         {
-            fontSize = Mathf.RoundToInt((float)Screen.height / 32f),
+            fontSize = Mathf.RoundToInt(Screen.height / 32f),
             alignment = TextAnchor.MiddleCenter,
             fontStyle = FontStyle.Bold,
         };
-        Rect rect = new Rect((float)Screen.width / 2f - 300f, (float)Screen.height * 0.8f, 600f, (float)Screen.height / 16f);
+        Rect rect = new Rect(Screen.width / 2f - 300f, Screen.height * 0.8f, 600f, Screen.height / 16f);
         string text = $"{kmh} km/h    İrtifa {alt} m    Gaz %{pct}";
         style.normal.textColor = new Color(0f, 0f, 0f, 0.7f);
         GUI.Label(new Rect(rect.x + 2f, rect.y + 2f, rect.width, rect.height), text, style);
@@ -746,7 +746,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         GUI.Label(rect, text, style);
         GUIStyle help = new GUIStyle(style)
         {
-            fontSize = Mathf.RoundToInt((float)Screen.height / 70f),
+            fontSize = Mathf.RoundToInt(Screen.height / 70f),
             fontStyle = FontStyle.Normal,
         };
         help.normal.textColor = new Color(1f, 1f, 1f, 0.8f);
@@ -771,11 +771,11 @@ internal static class PlaneLayout
         // The scaled position is divided back by s, so the bounds and their small margins use
         // unscaled layout units.
         Vector3 c = localScaled / s;
-        return c.x > -PlaneLayout.WallX - 0.2f && c.x < PlaneLayout.WallX + 0.2f
+        return c.x > -WallX - 0.2f && c.x < WallX + 0.2f
                && c.y > FloorY - 0.6f && c.y < CeilY + 0.3f
                && c.z > CabinRear && c.z < CabinFront + 0.5f;
     }
-    public static readonly Vector3[] Seats = new Vector3[5]
+    public static readonly Vector3[] Seats = new Vector3[]
     {
         new Vector3(0.490f, 5.900f, 31.07f), // captain
         new Vector3(-0.750f, 5.900f, 31.10f), // first officer
