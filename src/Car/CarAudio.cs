@@ -72,8 +72,8 @@ namespace SonsuzSandik.Car
                 float s = 0f;
                 float[] notes = { 415f, 523f };
                 foreach (float f in notes)
-                    s += Mathf.Sin(6.2831855f * f * t) + 0.35f * Mathf.Sin(6.2831855f * f * 2 * t)
-                       + 0.2f * Mathf.Sin(6.2831855f * f * 3 * t);
+                    s += Mathf.Sin(2 * Mathf.PI * f * t) + 0.35f * Mathf.Sin(2 * Mathf.PI * f * 2 * t)
+                       + 0.2f * Mathf.Sin(2 * Mathf.PI * f * 3 * t);
                 // Two notes at up to 1.55 each give 3.1 × 0.28 ≈ 0.87, so the clamp only trims
                 // rare peaks.
                 d[i] = Mathf.Clamp(s * 0.28f, -0.9f, 0.9f) * env;

@@ -121,7 +121,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
 
             WheelCollider wc = obj.AddComponent<WheelCollider>();
             wc.mass = 200f;
-            wc.radius = 0.6f * S;
+            wc.radius = PlaneLayout.WheelRadius * S;
             wc.suspensionDistance = 0.5f * S;
             wc.forceAppPointDistance = 0.3f;
             var spring = wc.suspensionSpring;
@@ -333,7 +333,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         else
         {
             // Havadayken kapıdan çıkılırsa: paraşütle in.
-            dest = transform.TransformPoint(new Vector3(-6.5f, 5.3f, 26f) * S);
+            dest = transform.TransformPoint((PlaneLayout.ExitOutside + Vector3.up * PlaneLayout.FloorY) * S);
             VehicleUtil.Place(p, dest, Quaternion.LookRotation(-transform.right), Vector3.zero);
             Parachute.Deploy(p);
         }
@@ -777,11 +777,11 @@ internal static class PlaneLayout
     }
     public static readonly Vector3[] Seats = new Vector3[]
     {
-        new Vector3(0.490f, 5.900f, 31.07f), // captain
-        new Vector3(-0.750f, 5.900f, 31.10f), // first officer
-        new Vector3(0.890f, 5.900f, 29.50f),
-        new Vector3(-1.250f, 5.900f, 29.19f),
-        new Vector3(-0.390f, 5.900f, 27.23f),
+        new Vector3(0.490f, SeatY, 31.07f), // captain
+        new Vector3(-0.750f, SeatY, 31.10f), // first officer
+        new Vector3(0.890f, SeatY, 29.50f),
+        new Vector3(-1.250f, SeatY, 29.19f),
+        new Vector3(-0.390f, SeatY, 27.23f),
     };
     public static readonly Vector3 Door = new Vector3(-2.80f, 6.400f, 26.00f);
     public static readonly Vector3 EnterPoint = new Vector3(0f, 5.350f, 25.50f);
