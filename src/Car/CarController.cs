@@ -545,8 +545,8 @@ public class CarController : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         float target = Mathf.Lerp(g == 1 ? 0.8f : 1.1f, 2.6f, t) + throttle * 0.25f;
         m_rpmSmooth = Mathf.Lerp(m_rpmSmooth, driven ? target : 0.8f, 1f - Mathf.Exp(-6f * dt));
         // Example: volume setting 1, full throttle, 60 km/h gives 0.45 + 0.4 + 0.075 = 0.925.
-        float target0 = driven ? Plugin.CarVolume.Value * (0.45f + 0.4f * throttle + 0.15f * Mathf.Clamp01(kmh / 120f)) : 0f;
-        m_engine.volume = Mathf.MoveTowards(m_engine.volume, target0, dt * 1.5f);
+        float targetVolume = driven ? Plugin.CarVolume.Value * (0.45f + 0.4f * throttle + 0.15f * Mathf.Clamp01(kmh / 120f)) : 0f;
+        m_engine.volume = Mathf.MoveTowards(m_engine.volume, targetVolume, dt * 1.5f);
         m_engine.pitch = Mathf.Clamp(m_rpmSmooth, 0.5f, 3f);
         // The loop is stopped once fully faded, so an undriven car plays nothing.
         if (m_engine.volume > 0.001f && !m_engine.isPlaying) m_engine.Play();

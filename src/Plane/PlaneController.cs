@@ -30,7 +30,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
     private Collider[] m_colliders;
     private float m_scale;
     private float m_throttle;
-    private float m_inPitchKey;
+    private float m_inThrottleKey;
     private float m_inSteer;
     private bool m_inBoost;
     private bool m_inBrake;
@@ -368,7 +368,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
 
     public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block)
     {
-        m_inPitchKey = Mathf.Clamp(moveDir.z, -1f, 1f);
+        m_inThrottleKey = Mathf.Clamp(moveDir.z, -1f, 1f);
         m_inSteer = Mathf.Clamp(moveDir.x, -1f, 1f);
         m_inBoost = run;
         m_inBrake = block;
@@ -428,12 +428,12 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
         // Input counts only if ApplyControlls refreshed it within the last 0.3 s. Stale keys read
         // as zero.
         bool control = localPilot && Time.time - m_inputTime < 0.3f;
-        float pitchKey = control ? m_inPitchKey : 0f;
+        float throttleKey = control ? m_inThrottleKey : 0f;
         float steerKey = control ? m_inSteer : 0f;
 
         // Gaz: W/S ile kademeli artır/azalt (0..1).
         if (localPilot)
-            m_throttle = Mathf.Clamp01(m_throttle + pitchKey * 0.6f * dt);
+            m_throttle = Mathf.Clamp01(m_throttle + throttleKey * 0.6f * dt);
         else
             m_throttle = Mathf.MoveTowards(m_throttle, 0f, dt * 0.5f);
 
@@ -500,7 +500,7 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
             // Fren: pilot yoksa tam; fren tuşunda ya da gaz kapalıyken S ile.
             bool unmanned = !localPilot;
             // With throttle near zero, the S key, which normally lowers throttle, acts as a brake.
-            bool brake = !localPilot || m_inBrake || (m_throttle < 0.02f && pitchKey < -0.1f);
+            bool brake = !localPilot || m_inBrake || (m_throttle < 0.02f && throttleKey < -0.1f);
             // A plane with no local pilot gets a very large brake torque, so it stays parked.
             float bTorque = unmanned ? 1000000f : (brake ? 200000f : 0f);
             foreach (WheelCollider wheel in m_wheels)
@@ -543,11 +543,11 @@ public class PlaneController : MonoBehaviour, Interactable, Hoverable, IDoodadCo
                     flightDir = Vector3.Slerp(flightDir, Vector3.down, (1f - along / (takeoff * 0.8f)) * 0.6f);
                 Vector3 fwdFlat = Vector3.ProjectOnPlane(fwd, Vector3.up).normalized;
                 Vector3 flightFlat = Vector3.ProjectOnPlane(flightDir, Vector3.up).normalized;
-                // This yaw value is applied as roll about the nose (Euler z), so the plane banks
-                // into a turn. It is capped at ±70°.
-                float yaw = Mathf.Clamp(-Vector3.SignedAngle(fwdFlat, flightFlat, Vector3.up) * 1.3f - steerKey * 50f, -70f, 70f);
+                // Roll about the nose (Euler z) from the heading error and A/D banks the plane into
+                // a turn. It is capped at ±70°.
+                float roll = Mathf.Clamp(-Vector3.SignedAngle(fwdFlat, flightFlat, Vector3.up) * 1.3f - steerKey * 50f, -70f, 70f);
                 Quaternion target = Quaternion.LookRotation(flightDir, Vector3.up)
-                                    * Quaternion.Euler(0f, 0f, yaw)
+                                    * Quaternion.Euler(0f, 0f, roll)
                                     * Quaternion.Inverse(m_body.rotation);
                 // ToAngleAxis gives 0..360 degrees. The next line wraps this to the shorter way
                 // round, so the turn never goes the long way.
