@@ -54,20 +54,19 @@ static class SearchPatches
         var els = __instance.m_elements;
 
         // Yok olmuş hücreleri temizle, yenilerin özgün konumunu kaydet.
-        var orig = s_orig;
         // Null keys are purged only once the cache holds more than 64 entries beyond the live
         // element count.
-        if (orig.Count > els.Count + 64)
+        if (s_orig.Count > els.Count + 64)
         {
             var stale = new List<InventoryElement>();
-            foreach (var kv in orig) if (kv.Key == null) stale.Add(kv.Key);
-            foreach (var e in stale) orig.Remove(e);
+            foreach (var kv in s_orig) if (kv.Key == null) stale.Add(kv.Key);
+            foreach (var e in stale) s_orig.Remove(e);
         }
         // Only unseen elements are recorded, so positions changed by the filter never overwrite
         // the originals.
         foreach (var e in els)
-            if (e != null && !orig.ContainsKey(e))
-                orig[e] = e.transform.GetComponent<RectTransform>().anchoredPosition;
+            if (e != null && !s_orig.ContainsKey(e))
+                s_orig[e] = e.transform.GetComponent<RectTransform>().anchoredPosition;
 
         var inv = __instance.m_inventory;
         bool active = Endless.IsOurs(inv) && SearchUI.HasQuery;
@@ -77,7 +76,7 @@ static class SearchPatches
             {
                 // Filtre kalkınca özgün konumlara geri al.
                 foreach (var e in els)
-                    if (e != null && orig.TryGetValue(e, out var p)) e.transform.GetComponent<RectTransform>().anchoredPosition = p;
+                    if (e != null && s_orig.TryGetValue(e, out var p)) e.transform.GetComponent<RectTransform>().anchoredPosition = p;
                 s_filtered = false;
                 __instance.ResetView();
             }
@@ -105,7 +104,7 @@ static class SearchPatches
             var el = els[idx];
             // The nth match moves to the recorded original spot of cell n, which packs matches
             // into the first cells. n only advances when a match was placed.
-            if (el == null || !orig.TryGetValue(els[n], out var pos)) continue;
+            if (el == null || !s_orig.TryGetValue(els[n], out var pos)) continue;
             el.transform.GetComponent<RectTransform>().anchoredPosition = pos; moved.Add(el);
             n++;
         }

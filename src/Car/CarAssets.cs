@@ -127,7 +127,7 @@ namespace SonsuzSandik.Car
         /// </summary>
         private static Material[] BuildMaterials()
         {
-            UnityEngine.Shader sh = SonsuzSandik.Vehicles.VehicleUtil.LitShader();
+            Shader sh = Vehicles.VehicleUtil.LitShader();
 
             Material Make(string name, Color c, float metal, float gloss)
             {

@@ -123,7 +123,7 @@ namespace SonsuzSandik.Car
                 l.transform.localRotation = Quaternion.Euler(5, 0, 0);
                 l.type = LightType.Spot;
                 l.range = 40f; l.spotAngle = 60f; l.intensity = 2f;
-                l.shadows = UnityEngine.LightShadows.None;
+                l.shadows = LightShadows.None;
             }
             // Off until the lights key turns them on.
             lights.SetActive(false);

@@ -145,7 +145,7 @@ namespace SonsuzSandik.Plane
                 l.transform.localRotation = Quaternion.Euler(8, 0, 0);
                 l.type = LightType.Spot;
                 l.range = 90f; l.spotAngle = 55f; l.intensity = 3f;
-                l.shadows = UnityEngine.LightShadows.None;
+                l.shadows = LightShadows.None;
             }
             // The whole group starts disabled, so a single SetActive switches both spotlights
             // together.
@@ -229,9 +229,9 @@ namespace SonsuzSandik.Plane
             l.range = 6f;
             l.intensity = 2f;
             l.color = c;
-            l.shadows = UnityEngine.LightShadows.None;
+            l.shadows = LightShadows.None;
 
-            GameObject g = UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            GameObject g = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             // The primitive's collider is removed so the glow sphere adds no collision to the
             // shell.
             UnityEngine.Object.DestroyImmediate(g.GetComponent<Collider>());

@@ -46,7 +46,7 @@ internal static class VehicleUtil
             // shifted by -1.
             if (l >= 0) mask |= 1 << l;
         }
-        return (LayerMask)mask;
+        return mask;
     }
 
     /// <summary>
